@@ -105,6 +105,7 @@ public sealed class InstallerTests : IDisposable
     public void ReportsAFailedConfigurationAndAllowsAnotherTry()
     {
         Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
+        string[] inputs = Directory.GetFiles(Path.GetTempPath(), "Prirodor-CVAD-Monitor-*.cfg");
         this.Start();
         this.Fill(Valid);
         this.Click("Installer et configurer");
@@ -112,8 +113,12 @@ public sealed class InstallerTests : IDisposable
         Assert.Contains("(0x80004005)", this.On(() => this.form.Controls.OfType<Label>().ElementAt(10).Text));
         Assert.True(this.Wait(() => this.On(() => this.Boxes().All(box => box.Enabled) && this.Named("Installer et configurer").Enabled)));
         Assert.Equal(0, this.On(() => this.form.Controls.OfType<ProgressBar>().Single().Value));
-        this.form.BeginInvoke((Action)this.form.Close);
-        Assert.Equal("Quit: 0x80004005", this.Quit());
+        // Another try, rather than closing the window: under Mono a window closed after this box may never end its loop.
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(Here, "../../../../stubs") + ":" + this.path);
+        this.Click("Installer et configurer");
+        this.Dismiss("Installation réussie");
+        Assert.Equal("Quit: 0x00000000", this.Quit());
+        foreach (string input in Directory.GetFiles(Path.GetTempPath(), "Prirodor-CVAD-Monitor-*.cfg").Except(inputs)) { File.Delete(input); }
     }
 
     [Theory]

@@ -7,9 +7,9 @@ using System.Threading.Tasks;
 
 namespace WixToolset.BootstrapperApplicationApi
 {
-    public enum Display { Unknown, Embedded, None, Passive, Full }
+    public enum Display { None, Passive, Full }
 
-    public enum LaunchAction { Unknown, Uninstall, Install }
+    public enum LaunchAction { Install, Uninstall }
 
     public interface IBootstrapperCommand
     {
