@@ -65,8 +65,8 @@ public sealed class InstallerTests : IDisposable
     [Fact]
     public void InstallsConfiguresAndRecordsTheSettings()
     {
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(Here, "../../../../stubs") + ":" + this.path);
-        string[] inputs = Directory.GetFiles(Path.GetTempPath(), "Prirodor-CVAD-Monitor-*.cfg");
+        this.UseStubs();
+        string[] inputs = Inputs();
         this.Start();
         this.Fill(Valid);
         this.Click("Installer et configurer");
@@ -80,7 +80,7 @@ public sealed class InstallerTests : IDisposable
         this.Dismiss("Installation réussie");
         Assert.Equal("Quit: 0x00000000", this.Quit());
         Assert.Contains("Plan: Install", this.output.ToString());
-        Assert.Equal(inputs, Directory.GetFiles(Path.GetTempPath(), "Prirodor-CVAD-Monitor-*.cfg"));
+        Assert.Equal(inputs, Inputs());
         string settings = File.ReadAllText(Settings);
         Assert.Contains("\"SqlServer\":\"sql01\\\\inst\"", settings);
         Assert.Contains("\"ServiceAccount\":\"EXAMPLE\\\\svc\"", settings);
@@ -105,7 +105,7 @@ public sealed class InstallerTests : IDisposable
     public void ReportsAFailedConfigurationAndAllowsAnotherTry()
     {
         Environment.SetEnvironmentVariable("PATH", "/usr/bin:/bin");
-        string[] inputs = Directory.GetFiles(Path.GetTempPath(), "Prirodor-CVAD-Monitor-*.cfg");
+        string[] inputs = Inputs();
         this.Start();
         this.Fill(Valid);
         this.Click("Installer et configurer");
@@ -114,11 +114,11 @@ public sealed class InstallerTests : IDisposable
         Assert.True(this.Wait(() => this.On(() => this.Boxes().All(box => box.Enabled) && this.Named("Installer et configurer").Enabled)));
         Assert.Equal(0, this.On(() => this.form.Controls.OfType<ProgressBar>().Single().Value));
         // Another try, rather than closing the window: under Mono a window closed after this box may never end its loop.
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(Here, "../../../../stubs") + ":" + this.path);
+        this.UseStubs();
         this.Click("Installer et configurer");
         this.Dismiss("Installation réussie");
         Assert.Equal("Quit: 0x00000000", this.Quit());
-        foreach (string input in Directory.GetFiles(Path.GetTempPath(), "Prirodor-CVAD-Monitor-*.cfg").Except(inputs)) { File.Delete(input); }
+        foreach (string input in Inputs().Except(inputs)) { File.Delete(input); }
     }
 
     [Theory]
@@ -142,6 +142,10 @@ public sealed class InstallerTests : IDisposable
         this.form = this.Wait(() => Application.OpenForms.Cast<Form>().FirstOrDefault(open => open.Text == "Installation de Prirodor CVAD Monitor"));
         this.Wait(() => this.On(() => this.Named("Installer et configurer").Enabled));
     }
+
+    private void UseStubs() { Environment.SetEnvironmentVariable("PATH", Path.Combine(Here, "../../../../stubs") + ":" + this.path); }
+
+    private static string[] Inputs() { return Directory.GetFiles(Path.GetTempPath(), "Prirodor-CVAD-Monitor-*.cfg"); }
 
     private TextBox[] Boxes() { return this.form.Controls.OfType<TextBox>().ToArray(); }
 
