@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Prirodor.CvadMonitor.Bootstrapper;
@@ -74,6 +76,7 @@ public sealed class InstallerTests : IDisposable
         {
             var progress = this.form.Controls.OfType<ProgressBar>().Single();
             if (progress.Value == 0 || progress.Value == 100) { return false; }
+            ((Button)this.Named("Annuler")).PerformClick();
             this.form.Close();
             return this.form.Visible;
         })));
@@ -118,7 +121,13 @@ public sealed class InstallerTests : IDisposable
         this.Click("Installer et configurer");
         this.Dismiss("Installation réussie");
         Assert.Equal("Quit: 0x00000000", this.Quit());
-        foreach (string input in Inputs().Except(inputs)) { File.Delete(input); }
+        foreach (string input in Inputs().Except(inputs))
+        {
+            // Another account (the elevated script's) must be able to read the password.
+            byte[] password = Convert.FromBase64String(File.ReadAllLines(input).Single(line => line.StartsWith("Password=")).Substring(9));
+            Assert.Equal("secret", Encoding.UTF8.GetString(ProtectedData.Unprotect(password, null, DataProtectionScope.LocalMachine)));
+            File.Delete(input);
+        }
     }
 
     [Theory]

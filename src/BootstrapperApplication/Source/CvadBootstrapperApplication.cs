@@ -116,7 +116,7 @@ namespace Prirodor.CvadMonitor.Bootstrapper
             this.installButton = new Button { Text = "Installer et configurer", Location = new Point(415, 598), Size = new Size(150, 36), Enabled = false };
             var cancel = new Button { Text = "Annuler", Location = new Point(570, 598), Size = new Size(70, 36) };
             this.installButton.Click += this.Install;
-            cancel.Click += delegate { this.CloseWithResult(unchecked((int)0x800704C7)); };
+            cancel.Click += delegate { if (this.installButton.Enabled || this.progress.Value == 0) { this.CloseWithResult(unchecked((int)0x800704C7)); } };
             this.form.FormClosing += delegate(object sender, FormClosingEventArgs args)
             {
                 if (!this.installButton.Enabled && this.progress.Value > 0 && this.progress.Value < 100) { args.Cancel = true; }
@@ -209,7 +209,7 @@ namespace Prirodor.CvadMonitor.Bootstrapper
                     byte[] bytes = Encoding.UTF8.GetBytes(pair.Value.Text);
                     try
                     {
-                        byte[] protectedBytes = System.Security.Cryptography.ProtectedData.Protect(bytes, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                        byte[] protectedBytes = System.Security.Cryptography.ProtectedData.Protect(bytes, null, System.Security.Cryptography.DataProtectionScope.LocalMachine);
                         lines.Add("Password=" + Convert.ToBase64String(protectedBytes));
                     }
                     finally { Array.Clear(bytes, 0, bytes.Length); }
