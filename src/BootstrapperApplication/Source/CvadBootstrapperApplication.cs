@@ -190,8 +190,8 @@ namespace Prirodor.CvadMonitor.Bootstrapper
                 throw new InvalidOperationException("Ne combinez pas une instance SQL nommée avec un port séparé. Laissez le port vide pour utiliser SQL Browser, ou saisissez tcp:SERVEUR,PORT.");
             }
 
-            int port; int totalLicenses;
-            if (!Int32.TryParse(this.fields["DashboardPort"].Text, out port) || port < 1 || port > 65535)
+            int dashboardPort; int totalLicenses;
+            if (!Int32.TryParse(this.fields["DashboardPort"].Text, out dashboardPort) || dashboardPort < 1 || dashboardPort > 65535)
             {
                 throw new InvalidOperationException("Le port du dashboard est invalide.");
             }
